@@ -40,6 +40,7 @@ namespace EasyHttpServer.Server
         readonly StreamSocketListener uploadListener;
 
         public bool removeLogin = false;
+        public string broadcastAddress = CryptoHelpers.LookupString(0x610);
 
         int serverPort = -1;
 
@@ -91,7 +92,7 @@ namespace EasyHttpServer.Server
             broadcastTimer.Tick += async (sender, e) =>
             {
                 DatagramSocket socket = new DatagramSocket();
-                using (var outsocket = await socket.GetOutputStreamAsync(new HostName(CryptoHelpers.LookupString(0x610)), (serverPort + 2).ToString()))
+                using (var outsocket = await socket.GetOutputStreamAsync(new HostName(broadcastAddress), (serverPort + 2).ToString()))
                 using (var writer = new DataWriter(outsocket))
                 {
                     byte[] content = System.Text.Encoding.UTF8.GetBytes(CryptoHelpers.LookupString(0x62A));
@@ -493,7 +494,7 @@ namespace EasyHttpServer.Server
                     {
                         req.path = CryptoHelpers.LookupString(0x7E8);
                     }
-                    req.filePath = CryptoHelpers.LookupString(0x802) + req.path.Replace('/', '\\');
+                    req.filePath = CryptoHelpers.LookupString(0x802) + req.path.Replace('/', Path.DirectorySeparatorChar);
 
                     if (req.filePath.Contains(CryptoHelpers.LookupString(0x79C)))//请求带参数
                     {
