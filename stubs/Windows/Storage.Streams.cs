@@ -17,7 +17,6 @@ namespace Windows.Storage.Streams
 
     public enum InputStreamOptions
     {
-        None = 0,
         Partial = 1,
     }
 
