@@ -49,8 +49,6 @@ namespace Windows.Storage
         public Task<StorageFolder> CreateFolderAsync(string desiredName, CreationCollisionOption options)
         {
             string path = System.IO.Path.Combine(Path, desiredName);
-            if (options == CreationCollisionOption.ReplaceExisting && Directory.Exists(path))
-                Directory.Delete(path, true);
             return Task.FromResult(new StorageFolder(Directory.CreateDirectory(path).FullName));
         }
 
