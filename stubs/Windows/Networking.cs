@@ -120,10 +120,13 @@ namespace Windows.Networking.Sockets
         public HostName RemoteAddress { get; internal set; }
     }
 
-    public sealed class StreamSocket
+    public sealed class StreamSocket : IDisposable
     {
+        private readonly Socket mSocket;
+
         internal StreamSocket(Socket socket)
         {
+            mSocket = socket;
             IPAddress remote = ((IPEndPoint)socket.RemoteEndPoint).Address;
             Information = new StreamSocketInformation { RemoteAddress = new HostName((remote.IsIPv4MappedToIPv6 ? remote.MapToIPv4() : remote).ToString()) };
             InputStream = new SocketInputStream(socket);
@@ -135,10 +138,15 @@ namespace Windows.Networking.Sockets
         public IOutputStream OutputStream { get; }
 
         public StreamSocketInformation Information { get; }
+
+        public void Dispose()
+        {
+            mSocket.Dispose();
+        }
     }
 
     /// <summary>
-    /// Disposing it leaves the connection open: the output stream closes it.
+    /// Disposing it leaves the connection open: the output stream or the socket closes it.
     /// </summary>
     internal sealed class SocketInputStream : IInputStream
     {
@@ -182,7 +190,7 @@ namespace Windows.Networking.Sockets
         }
     }
 
-    public sealed class DatagramSocket
+    public sealed class DatagramSocket : IDisposable
     {
         /// <summary>
         /// Each write on the stream sends one datagram to that host and port; broadcast is allowed.
@@ -192,6 +200,13 @@ namespace Windows.Networking.Sockets
             var client = new UdpClient { EnableBroadcast = true };
             client.Connect(remoteHostName.CanonicalName, int.Parse(remoteServiceName));
             return Task.FromResult<IOutputStream>(new DatagramOutputStream(client));
+        }
+
+        /// <summary>
+        /// Holds nothing itself: each output stream closes its own UDP client.
+        /// </summary>
+        public void Dispose()
+        {
         }
     }
 

@@ -16,4 +16,9 @@ public class DispatcherTimer
     {
         mTimer = new Timer(state => Tick?.Invoke(this, null), null, Interval, Interval);
     }
+
+    public void Stop()
+    {
+        mTimer?.Dispose();
+    }
 }

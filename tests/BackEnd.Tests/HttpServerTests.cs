@@ -64,13 +64,46 @@ public class HttpServerTests : IAsyncLifetime
         return SendAsync(Encoding.ASCII.GetBytes("GET " + path + " HTTP/1.1\r\nHost: localhost\r\n\r\n"));
     }
 
+    /// <summary>
+    /// A post whose header lines are split as the server splits them, with its length line first.
+    /// </summary>
+    private Task<string> PostAsync(string path, params string[] lines)
+    {
+        string line = CryptoHelpers.LookupString(0x6D8);
+        return SendAsync(Encoding.UTF8.GetBytes("POST " + path + " HTTP/1.1" + line + CryptoHelpers.LookupString(0x6B6) + ": 3" + line + string.Join(line, lines)));
+    }
+
+    /// <summary>
+    /// Sends an upload; a refused one must be closed by the server at once, without being stored.
+    /// </summary>
+    private async Task UploadAsync(string name, int nameLength, byte[] content, bool refused)
+    {
+        byte[] header = new byte[16];
+        BitConverter.GetBytes(nameLength).CopyTo(header, 12);
+        using var client = new TcpClient();
+        await client.ConnectAsync(IPAddress.Loopback, port + 1);
+        await client.GetStream().WriteAsync(header.Concat(Encoding.UTF8.GetBytes(name)).Concat(content).ToArray());
+        if (refused)
+        {
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+            try
+            {
+                Assert.Equal(0, await client.GetStream().ReadAsync(new byte[1], timeout.Token));
+            }
+            catch (IOException)
+            {
+            }
+            Assert.False(File.Exists(Path.Combine(HttpServer.UploadFolder.Path, name)));
+        }
+    }
+
     private sealed class WritingPage : PageInterface
     {
         public bool logout;
 
         public override async Task<bool> init(HttpServerRequest req)
         {
-            await resp.WriteAsync(Encoding.ASCII.GetBytes("page " + path));
+            await resp.WriteAsync(Encoding.UTF8.GetBytes("page " + path + string.Concat(req.postParameters.Select(post => " " + post.name + "=" + post.value))));
             return false;
         }
 
@@ -97,13 +130,8 @@ public class HttpServerTests : IAsyncLifetime
     {
         string name = "upload-" + Guid.NewGuid() + ".bin";
         byte[] content = { 0, 1, 2, 255, 13, 10, 65 };
-        byte[] header = new byte[16];
-        BitConverter.GetBytes(Encoding.UTF8.GetByteCount(name)).CopyTo(header, 12);
-        using (var client = new TcpClient())
-        {
-            await client.ConnectAsync(IPAddress.Loopback, port + 1);
-            await client.GetStream().WriteAsync(header.Concat(Encoding.UTF8.GetBytes(name)).Concat(content).ToArray());
-        }
+        Util.authorizedIp.Add("127.0.0.1");
+        await UploadAsync(name, Encoding.UTF8.GetByteCount(name), content, false);
 
         string stored = Path.Combine(HttpServer.UploadFolder.Path, name);
         for (int i = 0; i < 100 && !File.Exists(stored); i++)
@@ -112,12 +140,24 @@ public class HttpServerTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task UploadIsRefusedWithoutLoginOrWithANameLongerThanTheData()
+    {
+        string name = "refused-" + Guid.NewGuid() + ".bin";
+        await UploadAsync(name, Encoding.UTF8.GetByteCount(name), new byte[] { 1 }, true);
+
+        Util.authorizedIp.Add("127.0.0.1");
+        await UploadAsync(name, 9000, new byte[] { 1 }, true);
+        await UploadAsync(name, -1, new byte[] { 1 }, true);
+    }
+
+    [Fact]
     public async Task ClientNotLoggedInIsRedirectedToLogin()
     {
-        string response = await GetAsync("/index.html");
+        string redirect = Util.getRedirectHeader(CryptoHelpers.LookupString(0x7A2));
 
-        Assert.Equal(Util.getRedirectHeader(CryptoHelpers.LookupString(0x7A2)), response);
+        Assert.Equal(redirect, await GetAsync("/index.html"));
         Assert.True(connected);
+        Assert.Equal(redirect, await PostAsync("/index.html", CryptoHelpers.LookupString(0x6E0), "", "{}"));
     }
 
     [Fact]
@@ -129,6 +169,7 @@ public class HttpServerTests : IAsyncLifetime
 
         Assert.Equal("page /sub/page.html", await GetAsync("/sub/page.html"));
         Assert.Same(server, page.httpServer);
+        Assert.Equal("page /page.html a=1", await PostAsync("/page.html", "Host: localhost", "", "a=1"));
     }
 
     [Fact]
@@ -159,8 +200,16 @@ public class HttpServerTests : IAsyncLifetime
     [Fact]
     public async Task MultipartFileLandsInTheTemporaryFolder()
     {
+        // The larger file makes the request overrun one 8 KB read by a few bytes.
+        foreach (int extra in new[] { 0, 7860 })
+        {
+            await PostFileAsync(new byte[] { 0, 1, 2, 255, 13, 10, 45, 45, 65 }.Concat(Enumerable.Repeat((byte)65, extra)).ToArray());
+        }
+    }
+
+    private async Task PostFileAsync(byte[] content)
+    {
         string[] before = Directory.GetFiles(ApplicationData.Current.TemporaryFolder.Path);
-        byte[] content = { 0, 1, 2, 255, 13, 10, 45, 45, 65 };
         string boundary = "------------------------0123456789abcdef";
         string part = "--" + boundary + "\r\nContent-Disposition: form-data; name=\"file\"; filename=\"a.bin\"\r\nContent-Type: application/octet-stream\r\n\r\n";
         string end = "\r\n--" + boundary + "--\r\n";

@@ -91,7 +91,7 @@ namespace EasyHttpServer.Server
             broadcastTimer.Interval = TimeSpan.FromSeconds(10);
             broadcastTimer.Tick += async (sender, e) =>
             {
-                DatagramSocket socket = new DatagramSocket();
+                using (DatagramSocket socket = new DatagramSocket())
                 using (var outsocket = await socket.GetOutputStreamAsync(new HostName(broadcastAddress), (serverPort + 2).ToString()))
                 using (var writer = new DataWriter(outsocket))
                 {
@@ -111,11 +111,12 @@ namespace EasyHttpServer.Server
         {
             ReceiveUpload(x.Socket);
         }
-        //Dispose event for server, stops both listeners
+        //Dispose event for server, stops both listeners and the broadcast
         public void Dispose()
         {
             listener.Dispose();
             uploadListener.Dispose();
+            broadcastTimer.Stop();
         }
         //Writes a redirect header
         private async Task<bool> WriteRedirect(string path, Stream resp)
@@ -148,7 +149,11 @@ namespace EasyHttpServer.Server
         private async void ReceiveUpload(StreamSocket s)
         {
             {
-
+                if (removeLogin == false && (Util.authorizedIp == null || !Util.authorizedIp.Contains(s.Information.RemoteAddress.ToString())))
+                {
+                    s.Dispose();
+                    return;
+                }
 
                 byte[] requestContent = new byte[8192];
                 IBuffer buffer = requestContent.AsBuffer();
@@ -159,6 +164,11 @@ namespace EasyHttpServer.Server
                 var ttr = Encoding.UTF8.GetString(requestContent, 0, requestContent.Length);
                 int first = BitConverter.ToInt32(requestContent, 0);
                 int second = BitConverter.ToInt32(requestContent, 12);
+                if (second < 1 || second > length - 16)
+                {
+                    s.Dispose();
+                    return;
+                }
 
                 string FileName = Encoding.UTF8.GetString(requestContent, 16, second);
                 StorageFile f = await ApplicationData.Current.LocalFolder.CreateFileAsync(System.IO.Path.GetFileName(FileName), CreationCollisionOption.ReplaceExisting);
@@ -190,6 +200,7 @@ namespace EasyHttpServer.Server
 
                 }
                 input.Dispose();
+                s.Dispose();
             }
         }
         //When request come it inits the necessary header methods and stream.
@@ -217,7 +228,8 @@ namespace EasyHttpServer.Server
                 {
                     await input.ReadAsync(buffer, 8192, InputStreamOptions.Partial);
                     readSize = buffer.Length;
-                    msg = Encoding.UTF8.GetString(requestContent, 0, requestContent.Length);
+                    Array.Clear(requestContent, (int)readSize, requestContent.Length - (int)readSize);
+                    msg = Encoding.UTF8.GetString(requestContent, 0, (int)readSize);
 
                     if (Connected != null)
                     {
@@ -409,7 +421,7 @@ namespace EasyHttpServer.Server
                                     PostParameter post = new PostParameter
                                     {
                                         name = getForm[0],
-                                        value = WebUtility.UrlDecode(getForm[1].Trim().Replace(CryptoHelpers.LookupString(0x720), "").Replace(CryptoHelpers.LookupString(0x726), CryptoHelpers.LookupString(0x46)).Replace(CryptoHelpers.LookupString(0x72C), CryptoHelpers.LookupString(0x726)))
+                                        value = getForm.Length > 1 ? WebUtility.UrlDecode(getForm[1].Trim().Replace(CryptoHelpers.LookupString(0x720), "").Replace(CryptoHelpers.LookupString(0x726), CryptoHelpers.LookupString(0x46)).Replace(CryptoHelpers.LookupString(0x72C), CryptoHelpers.LookupString(0x726))) : null
                                     };
 
                                     myReq.postParameters.Add(post);
@@ -477,7 +489,7 @@ namespace EasyHttpServer.Server
 
                 }
                 responseStream.Dispose();
-
+                s.Dispose();
             }
         }
         //For every request it handles custom methods and creates a response stream
@@ -488,7 +500,8 @@ namespace EasyHttpServer.Server
             Stream resp = s.AsStreamForWrite();
             try
             {
-                if (req.jsonContent != null || removeLogin == true || (Util.authorizedIp != null && Util.authorizedIp.Contains(address)) || req.path.Contains(CryptoHelpers.LookupString(0x7A2)) || req.path.EndsWith(CryptoHelpers.LookupString(0x19E)) || req.path.EndsWith(CryptoHelpers.LookupString(0x7BC)) || req.path.EndsWith(CryptoHelpers.LookupString(0x7C6)))
+                string pagePath = req.path.Split(new string[] { CryptoHelpers.LookupString(0x79C) }, StringSplitOptions.None)[0];
+                if (removeLogin == true || (Util.authorizedIp != null && Util.authorizedIp.Contains(address)) || Path.GetFileName(pagePath).Equals(Path.GetFileName(CryptoHelpers.LookupString(0x7A2))) || pagePath.EndsWith(CryptoHelpers.LookupString(0x19E)) || pagePath.EndsWith(CryptoHelpers.LookupString(0x7BC)) || pagePath.EndsWith(CryptoHelpers.LookupString(0x7C6)))
                 {
                     if (req.path.Equals(CryptoHelpers.LookupString(0x7E2)))
                     {
@@ -504,7 +517,7 @@ namespace EasyHttpServer.Server
                         foreach (var item in splitQueryString)
                         {
                             var sx = item.Split('=');
-                            req.getParameters.Add(sx[0], sx[1].Replace(CryptoHelpers.LookupString(0x80E), CryptoHelpers.LookupString(0x46)));
+                            req.getParameters[sx[0]] = sx.Length > 1 ? sx[1].Replace(CryptoHelpers.LookupString(0x80E), CryptoHelpers.LookupString(0x46)) : "";
                         }
                     }
 
@@ -712,7 +725,7 @@ namespace EasyHttpServer.Server
             {
                 type = CryptoHelpers.LookupString(0x9F6);
             }
-            string header2 = String.Format(CryptoHelpers.LookupString(0xA3A) + type + CryptoHelpers.LookupString(0xA8A), header.Length + body.Length + footer.Length);
+            string header2 = String.Format(CryptoHelpers.LookupString(0xA3A) + type + CryptoHelpers.LookupString(0xA8A), Encoding.UTF8.GetByteCount(header + body + footer));
             StringBuilder res = new StringBuilder(header2.Length + header.Length + body.Length + footer.Length);
 
             res.Append(header2);
@@ -789,7 +802,7 @@ namespace EasyHttpServer.Server
                         footer = footer.Replace(CryptoHelpers.LookupString(0x8A2), CryptoHelpers.LookupString(0x8B4));
                     }
 
-                    fullPage = String.Format(CryptoHelpers.LookupString(0xAD0) + Util.ReferenceDate.ToString(CryptoHelpers.LookupString(0xB14), CultureInfo.InvariantCulture) + CryptoHelpers.LookupString(0xB4A) + type + CryptoHelpers.LookupString(0xA8A), header.Length + body.Length + footer.Length);
+                    fullPage = String.Format(CryptoHelpers.LookupString(0xAD0) + Util.ReferenceDate.ToString(CryptoHelpers.LookupString(0xB14), CultureInfo.InvariantCulture) + CryptoHelpers.LookupString(0xB4A) + type + CryptoHelpers.LookupString(0xA8A), Encoding.UTF8.GetByteCount(header + body + footer));
                     StringBuilder resresult = new StringBuilder(fullPage.Length + header.Length + body.Length + footer.Length);
                     resresult.Append(fullPage);
                     resresult.Append(header);
