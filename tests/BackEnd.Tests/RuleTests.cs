@@ -18,19 +18,19 @@ public class RuleTests
     [Fact]
     public void ByteSearchFindsEveryMatchInOrderUpToTheEnd()
     {
-        Assert.Equal(new[] { 2, 6, 10 }, ByteSearch.mKT7DswZI(Data, Dashes));
+        Assert.Equal(new[] { 2, 6, 10 }, ByteSearch.IndexesOf(Data, Dashes));
     }
 
     [Fact]
     public void ByteSearchSkipsMatchesBeforeTheStart()
     {
-        Assert.Equal(new[] { 6, 10 }, ByteSearch.Gcpk1Y9ED(Data, Dashes, 3));
+        Assert.Equal(new[] { 6, 10 }, ByteSearch.IndexesOf(Data, Dashes, 3));
     }
 
     [Fact]
     public void ByteSearchWithoutMatchIsEmpty()
     {
-        Assert.Empty(ByteSearch.mKT7DswZI(Data, Encoding.ASCII.GetBytes("xy")));
+        Assert.Empty(ByteSearch.IndexesOf(Data, Encoding.ASCII.GetBytes("xy")));
     }
 
     [Fact]

@@ -81,7 +81,7 @@ namespace EasyHttpServer.Server
         //Starts listening for http requests and uploads
         public async Task init()
         {
-            isMobile = await new AccessValidator().lpHTsWkkE();
+            isMobile = await new AccessValidator().IsMobileAsync();
             listener.ConnectionReceived += OnConnectionReceived;
             await this.listener.BindServiceNameAsync(serverPort.ToString());
             uploadListener.ConnectionReceived += OnUploadConnectionReceived;
@@ -235,7 +235,7 @@ namespace EasyHttpServer.Server
                     {
                         Connected(this);
                     }
-                    int[] arrayIndex = ByteSearch.mKT7DswZI(requestContent, HttpServerUtility.ContentTypeBytes);
+                    int[] arrayIndex = ByteSearch.IndexesOf(requestContent, HttpServerUtility.ContentTypeBytes);
                     if (withPost == true)
                     {
                         //Copy file for post method
@@ -244,7 +244,7 @@ namespace EasyHttpServer.Server
                         int[] arraystartwithpost = null;
                         try
                         {
-                            arraystartwithpost = ByteSearch.Gcpk1Y9ED(requestContent, HttpServerUtility.ShortDashBoundaryBytes, 0);
+                            arraystartwithpost = ByteSearch.IndexesOf(requestContent, HttpServerUtility.ShortDashBoundaryBytes, 0);
                             if (withPost == true)
                             {
                                 startwithpost = arrayIndex[0];
@@ -255,7 +255,7 @@ namespace EasyHttpServer.Server
 
                             }
 
-                            startwithpostend = ByteSearch.Gcpk1Y9ED(requestContent, HttpServerUtility.DoubleNewLineBytes, startwithpost)[0] + 4;
+                            startwithpostend = ByteSearch.IndexesOf(requestContent, HttpServerUtility.DoubleNewLineBytes, startwithpost)[0] + 4;
                         }
 
                         catch
@@ -309,7 +309,7 @@ namespace EasyHttpServer.Server
                         }
                         arraystartwithpost = null;
                     }
-                    int[] httpStartIndex = ByteSearch.mKT7DswZI(requestContent, HttpServerUtility.ContentTypeBytes);
+                    int[] httpStartIndex = ByteSearch.IndexesOf(requestContent, HttpServerUtility.ContentTypeBytes);
                     if ((httpStartIndex.GetLength(0) > 1) || (withPost == true && httpStartIndex.GetLength(0) == 1))
                     {
                         int startpost = 0;
@@ -322,9 +322,9 @@ namespace EasyHttpServer.Server
                             startpost = httpStartIndex[1];
                         }
 
-                        int endpost = ByteSearch.Gcpk1Y9ED(requestContent, HttpServerUtility.DoubleNewLineBytes, startpost)[0] + 4;
-                        int[] startHeader = ByteSearch.Gcpk1Y9ED(requestContent, HttpServerUtility.MultipartEndBytes, startpost);
-                        int[] indexHeader = ByteSearch.Gcpk1Y9ED(requestContent, HttpServerUtility.ShortDashBoundaryBytes, endpost);
+                        int endpost = ByteSearch.IndexesOf(requestContent, HttpServerUtility.DoubleNewLineBytes, startpost)[0] + 4;
+                        int[] startHeader = ByteSearch.IndexesOf(requestContent, HttpServerUtility.MultipartEndBytes, startpost);
+                        int[] indexHeader = ByteSearch.IndexesOf(requestContent, HttpServerUtility.ShortDashBoundaryBytes, endpost);
                         bool isFile = false;
                         if (startHeader.GetLength(0) == 0)
                         {

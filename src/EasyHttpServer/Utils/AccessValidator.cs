@@ -7,7 +7,7 @@ namespace EasyHttpServer.Utils;
 /// </summary>
 public class AccessValidator
 {
-    public Task<bool> lpHTsWkkE()
+    public Task<bool> IsMobileAsync()
     {
         return Task.FromResult(ApiInformation.IsTypePresent("Windows.Phone.UI.Input.HardwareButtons"));
     }

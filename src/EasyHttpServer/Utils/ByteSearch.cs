@@ -10,15 +10,15 @@ public static class ByteSearch
     /// <summary>
     /// Every index at which pattern starts in data, ascending; empty when there is none.
     /// </summary>
-    public static int[] mKT7DswZI(byte[] data, byte[] pattern)
+    public static int[] IndexesOf(byte[] data, byte[] pattern)
     {
-        return Gcpk1Y9ED(data, pattern, 0);
+        return IndexesOf(data, pattern, 0);
     }
 
     /// <summary>
     /// The same, from index start on.
     /// </summary>
-    public static int[] Gcpk1Y9ED(byte[] data, byte[] pattern, int start)
+    public static int[] IndexesOf(byte[] data, byte[] pattern, int start)
     {
         var found = new List<int>();
         for (int i = start; i <= data.Length - pattern.Length; i++)
