@@ -1,10 +1,6 @@
-using System;
 using System.Collections.Generic;
 using System.Text;
-using Windows.Storage.Streams;
-using Windows.Networking.Sockets;
 using Windows.Storage;
-using EasyHttpServer.Utils;
 
 namespace EasyHttpServer.Server
 {
@@ -27,14 +23,14 @@ namespace EasyHttpServer.Server
         {
             ContentTypeBytes = Encoding.UTF8.GetBytes("Content-Type");
             // CR LF CR LF, the blank line that ends a header block and starts the part's body.
-            DoubleNewLineBytes = new byte[] { Convert.ToByte('\r'), Convert.ToByte('\n'), Convert.ToByte('\r'), Convert.ToByte('\n') };
+            DoubleNewLineBytes = Encoding.ASCII.GetBytes("\r\n\r\n");
             // Three CR LF pairs followed by three dashes, for finding where a multipart section
             // ends.
-            MultipartEndBytes = new byte[] { Convert.ToByte('\r'), Convert.ToByte('\n'), Convert.ToByte('\r'), Convert.ToByte('\n'), Convert.ToByte('\r'), Convert.ToByte('\n'), Convert.ToByte('-'), Convert.ToByte('-'), Convert.ToByte('-') };
+            MultipartEndBytes = Encoding.ASCII.GetBytes("\r\n\r\n\r\n---");
             // Ten dashes; this array and the twenty-dash one are prefixes for matching boundary
             // lines.
-            ShortDashBoundaryBytes = new byte[] { Convert.ToByte('-'), Convert.ToByte('-'), Convert.ToByte('-'), Convert.ToByte('-'), Convert.ToByte('-'), Convert.ToByte('-'), Convert.ToByte('-'), Convert.ToByte('-'), Convert.ToByte('-'), Convert.ToByte('-') };
-            LongDashBoundaryBytes = new byte[] { Convert.ToByte('-'), Convert.ToByte('-'), Convert.ToByte('-'), Convert.ToByte('-'), Convert.ToByte('-'), Convert.ToByte('-'), Convert.ToByte('-'), Convert.ToByte('-'), Convert.ToByte('-'), Convert.ToByte('-'), Convert.ToByte('-'), Convert.ToByte('-'), Convert.ToByte('-'), Convert.ToByte('-'), Convert.ToByte('-'), Convert.ToByte('-'), Convert.ToByte('-'), Convert.ToByte('-'), Convert.ToByte('-'), Convert.ToByte('-') };
+            ShortDashBoundaryBytes = Encoding.ASCII.GetBytes("----------");
+            LongDashBoundaryBytes = Encoding.ASCII.GetBytes("--------------------");
         }
     }
 
