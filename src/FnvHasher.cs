@@ -14,9 +14,8 @@ internal sealed class FnvHasher
 
             for (int i = 0; i < s.Length; ++i)
             {
-                uint c = (uint)s[i];
-                // The product wraps modulo 2^32 and never throws, even in a checked context.
-                num = (uint)((c ^ num) * 16777619U);
+                // The product wraps modulo 2^32, as the project is built unchecked.
+                num = (s[i] ^ num) * 16777619U;
             }
         }
         return num;

@@ -9,7 +9,6 @@ using System.Net;
 using System.Runtime.InteropServices.WindowsRuntime;
 using System.Text;
 using System.Threading.Tasks;
-using Windows.Foundation;
 using Windows.Networking;
 using Windows.Networking.Connectivity;
 using Windows.Networking.Sockets;
@@ -46,7 +45,7 @@ namespace EasyHttpServer.Server
 
         DispatcherTimer broadcastTimer = new DispatcherTimer();
 
-        internal static Windows.Storage.StorageFolder UploadFolder;
+        internal static StorageFolder UploadFolder;
 
         public string GetWiFiIpAddress()
         {
@@ -95,7 +94,7 @@ namespace EasyHttpServer.Server
                 using (var outsocket = await socket.GetOutputStreamAsync(new HostName(broadcastAddress), (serverPort + 2).ToString()))
                 using (var writer = new DataWriter(outsocket))
                 {
-                    byte[] content = System.Text.Encoding.UTF8.GetBytes(CryptoHelpers.LookupString(0x62A));
+                    byte[] content = Encoding.UTF8.GetBytes(CryptoHelpers.LookupString(0x62A));
                     writer.WriteBytes(content);
                     await writer.StoreAsync();
                 }
@@ -121,8 +120,7 @@ namespace EasyHttpServer.Server
         //Writes a redirect header
         private async Task<bool> WriteRedirect(string path, Stream resp)
         {
-            string x = Util.getRedirectHeader(path);
-            byte[] headerArray = Encoding.UTF8.GetBytes(x);
+            byte[] headerArray = Encoding.UTF8.GetBytes(Util.getRedirectHeader(path));
             await resp.WriteAsync(headerArray, 0, headerArray.Length);
             return true;
         }
@@ -133,7 +131,7 @@ namespace EasyHttpServer.Server
             while (true)
             {
                 await reader.LoadAsync(1);
-                int q = (int)reader.ReadByte();
+                int q = reader.ReadByte();
                 switch (q)
                 {
                     case 0x0D:
@@ -158,11 +156,9 @@ namespace EasyHttpServer.Server
                 byte[] requestContent = new byte[8192];
                 IBuffer buffer = requestContent.AsBuffer();
                 IInputStream input = s.InputStream;
-                await input.ReadAsync(buffer, (uint)8192, InputStreamOptions.Partial);
+                await input.ReadAsync(buffer, 8192, InputStreamOptions.Partial);
 
                 int length = (int)buffer.Length;
-                var ttr = Encoding.UTF8.GetString(requestContent, 0, requestContent.Length);
-                int first = BitConverter.ToInt32(requestContent, 0);
                 int second = BitConverter.ToInt32(requestContent, 12);
                 if (second < 1 || second > length - 16)
                 {
@@ -171,17 +167,17 @@ namespace EasyHttpServer.Server
                 }
 
                 string FileName = Encoding.UTF8.GetString(requestContent, 16, second);
-                StorageFile f = await ApplicationData.Current.LocalFolder.CreateFileAsync(System.IO.Path.GetFileName(FileName), CreationCollisionOption.ReplaceExisting);
+                StorageFile f = await ApplicationData.Current.LocalFolder.CreateFileAsync(Path.GetFileName(FileName), CreationCollisionOption.ReplaceExisting);
                 Stream outfile = await f.OpenStreamForWriteAsync();
 
                 await outfile.WriteAsync(buffer.ToArray(), 16 + second, (int)buffer.Length - (second + 16));
                 outfile.Flush();
-                await input.ReadAsync(buffer, (uint)8192, InputStreamOptions.Partial);
+                await input.ReadAsync(buffer, 8192, InputStreamOptions.Partial);
                 while (buffer.Length > 0)
                 {
                     await outfile.WriteAsync(buffer.ToArray(), 0, (int)buffer.Length);
                     outfile.Flush();
-                    await input.ReadAsync(buffer, (uint)8192, InputStreamOptions.Partial);
+                    await input.ReadAsync(buffer, 8192, InputStreamOptions.Partial);
                 }
                 outfile.Dispose();
 
@@ -196,7 +192,7 @@ namespace EasyHttpServer.Server
                 }
                 else
                 {
-                    await f.MoveAsync(UploadFolder, System.IO.Path.GetFileName(FileName), NameCollisionOption.ReplaceExisting);
+                    await f.MoveAsync(UploadFolder, Path.GetFileName(FileName), NameCollisionOption.ReplaceExisting);
 
                 }
                 input.Dispose();
@@ -286,7 +282,6 @@ namespace EasyHttpServer.Server
                         {
                             if (readSize < 8192)
                             {
-                                byte[] forStorage = new byte[(int)readSize];
                                 requestContent.CopyTo(0, buffer, 0, (int)readSize);
                                 if (arraystartwithpost.Count() == 0)
                                 {
@@ -483,7 +478,7 @@ namespace EasyHttpServer.Server
 
                         await ServePage(responseStream, address, myReq);
                     }
-                    catch (System.Exception)
+                    catch (Exception)
                     {
                     }
 
@@ -493,7 +488,7 @@ namespace EasyHttpServer.Server
             }
         }
         //For every request it handles custom methods and creates a response stream
-        private async Task ServePage(Windows.Storage.Streams.IOutputStream s, string address, HttpServerRequest req)
+        private async Task ServePage(IOutputStream s, string address, HttpServerRequest req)
         {
 
             lastIpAddress = address;
@@ -617,7 +612,7 @@ namespace EasyHttpServer.Server
 
                         }
                     }
-                    catch (System.IO.FileNotFoundException)
+                    catch (FileNotFoundException)
                     {
 
                         byte[] error = Encoding.UTF8.GetBytes(CryptoHelpers.LookupString(0xF6));
@@ -756,8 +751,7 @@ namespace EasyHttpServer.Server
                 String fullPage = null;
                 String body;
 
-                Stream fileStream = await Windows.ApplicationModel.Package.Current.InstalledLocation.OpenStreamForReadAsync(filePath.Replace(CryptoHelpers.LookupString(0xAB8), CryptoHelpers.LookupString(0xAC4)));
-                using (fileStream)
+                using (Stream fileStream = await Windows.ApplicationModel.Package.Current.InstalledLocation.OpenStreamForReadAsync(filePath.Replace(CryptoHelpers.LookupString(0xAB8), CryptoHelpers.LookupString(0xAC4))))
                 {
                     StreamReader sr = new StreamReader(fileStream);
                     body = sr.ReadToEnd();
@@ -768,8 +762,7 @@ namespace EasyHttpServer.Server
                     {
                         try
                         {
-                            Stream headerFileStream = await Windows.ApplicationModel.Package.Current.InstalledLocation.OpenStreamForReadAsync(CryptoHelpers.LookupString(0x85A));
-                            using (headerFileStream)
+                            using (Stream headerFileStream = await Windows.ApplicationModel.Package.Current.InstalledLocation.OpenStreamForReadAsync(CryptoHelpers.LookupString(0x85A)))
                             {
                                 StreamReader headerReader = new StreamReader(headerFileStream);
                                 header = headerReader.ReadToEnd();
@@ -781,8 +774,7 @@ namespace EasyHttpServer.Server
                         try
                         {
 
-                            Stream footerFileStream = await Windows.ApplicationModel.Package.Current.InstalledLocation.OpenStreamForReadAsync(CryptoHelpers.LookupString(0x87E));
-                            using (footerFileStream)
+                            using (Stream footerFileStream = await Windows.ApplicationModel.Package.Current.InstalledLocation.OpenStreamForReadAsync(CryptoHelpers.LookupString(0x87E)))
                             {
                                 StreamReader footerReader = new StreamReader(footerFileStream);
                                 footer = footerReader.ReadToEnd();
@@ -815,8 +807,7 @@ namespace EasyHttpServer.Server
                 return;
             }
 
-            Stream fileStream2 = await Windows.ApplicationModel.Package.Current.InstalledLocation.OpenStreamForReadAsync(filePath.Replace(CryptoHelpers.LookupString(0xAB8), CryptoHelpers.LookupString(0xAC4)));
-            using (fileStream2)
+            using (Stream fileStream2 = await Windows.ApplicationModel.Package.Current.InstalledLocation.OpenStreamForReadAsync(filePath.Replace(CryptoHelpers.LookupString(0xAB8), CryptoHelpers.LookupString(0xAC4))))
             {
                 String type = Util.getContentType(filePath);
 
@@ -836,8 +827,8 @@ namespace EasyHttpServer.Server
                 {
                     String type = Util.getContentType(filePath);
                     string fullPage = CryptoHelpers.LookupString(0xBA6);
-                    string ext = System.IO.Path.GetExtension(filePath);
-                    string name = System.IO.Path.GetFileName(filePath);
+                    string ext = Path.GetExtension(filePath);
+                    string name = Path.GetFileName(filePath);
                     if (name.EndsWith(CryptoHelpers.LookupString(0xBCC)))
                     {
                         name = Path.GetFileNameWithoutExtension(filePath);
@@ -871,7 +862,7 @@ namespace EasyHttpServer.Server
                 {
                     String type = Util.getContentType(storageFile.Path);
                     string fullPage = CryptoHelpers.LookupString(0xBA6);
-                    string name = System.IO.Path.GetFileName(storageFile.Path);
+                    string name = Path.GetFileName(storageFile.Path);
                     fullPage = fullPage + CryptoHelpers.LookupString(0xBE2) + fileStream.Length + CryptoHelpers.LookupString(0x6D8) + type + CryptoHelpers.LookupString(0xC06) + name + CryptoHelpers.LookupString(0x6D8);
                     fullPage = fullPage + CryptoHelpers.LookupString(0xC5E) + Util.ReferenceDate.ToString(CryptoHelpers.LookupString(0xB14), CultureInfo.InvariantCulture) + CryptoHelpers.LookupString(0xC80);
                     fullPage += CryptoHelpers.LookupString(0xC8E);

@@ -1,6 +1,3 @@
-using EasyHttpServer.Utils;
-using Windows.Storage.Streams;
-
 namespace EasyHttpServer.Server
 {
     /// <summary>
