@@ -102,13 +102,13 @@ namespace EasyHttpServer.Server
             broadcastTimer.Start();
         }
         //When client connect
-        void OnConnectionReceived(StreamSocketListener s, StreamSocketListenerConnectionReceivedEventArgs x)
+        void OnConnectionReceived(StreamSocketListener sender, StreamSocketListenerConnectionReceivedEventArgs args)
         {
-            HandleRequest(x.Socket);
+            HandleRequest(args.Socket);
         }
-        void OnUploadConnectionReceived(StreamSocketListener s, StreamSocketListenerConnectionReceivedEventArgs x)
+        void OnUploadConnectionReceived(StreamSocketListener sender, StreamSocketListenerConnectionReceivedEventArgs args)
         {
-            ReceiveUpload(x.Socket);
+            ReceiveUpload(args.Socket);
         }
         //Dispose event for server, stops both listeners and the broadcast
         public void Dispose()
@@ -159,18 +159,18 @@ namespace EasyHttpServer.Server
                 await input.ReadAsync(buffer, 8192, InputStreamOptions.Partial);
 
                 int length = (int)buffer.Length;
-                int second = BitConverter.ToInt32(requestContent, 12);
-                if (second < 1 || second > length - 16)
+                int nameLength = BitConverter.ToInt32(requestContent, 12);
+                if (nameLength < 1 || nameLength > length - 16)
                 {
                     s.Dispose();
                     return;
                 }
 
-                string FileName = Encoding.UTF8.GetString(requestContent, 16, second);
+                string FileName = Encoding.UTF8.GetString(requestContent, 16, nameLength);
                 StorageFile f = await ApplicationData.Current.LocalFolder.CreateFileAsync(Path.GetFileName(FileName), CreationCollisionOption.ReplaceExisting);
                 Stream outfile = await f.OpenStreamForWriteAsync();
 
-                await outfile.WriteAsync(buffer.ToArray(), 16 + second, (int)buffer.Length - (second + 16));
+                await outfile.WriteAsync(buffer.ToArray(), 16 + nameLength, (int)buffer.Length - (nameLength + 16));
                 outfile.Flush();
                 await input.ReadAsync(buffer, 8192, InputStreamOptions.Partial);
                 while (buffer.Length > 0)
@@ -404,11 +404,11 @@ namespace EasyHttpServer.Server
                             }
                         }
                         int fileIndex = 0;
-                        foreach (string h1 in httpAndPost)
+                        foreach (string line in httpAndPost)
                         {
-                            if (h1.StartsWith(CryptoHelpers.LookupString(0x6B6)))
+                            if (line.StartsWith(CryptoHelpers.LookupString(0x6B6)))
                             {
-                                int contentLength = Convert.ToInt32(h1.Split(':')[1].Trim());
+                                int contentLength = Convert.ToInt32(line.Split(':')[1].Trim());
 
                                 if (httpAndPost.GetLength(0) == fileIndex + 3)
                                 {
@@ -422,27 +422,27 @@ namespace EasyHttpServer.Server
                                     myReq.postParameters.Add(post);
                                 }
                             }
-                            if (h1.StartsWith(CryptoHelpers.LookupString(0x736)))
+                            if (line.StartsWith(CryptoHelpers.LookupString(0x736)))
                             {
-                                int start = h1.IndexOf(CryptoHelpers.LookupString(0x762)) + 6;
+                                int start = line.IndexOf(CryptoHelpers.LookupString(0x762)) + 6;
 
                                 if (httpAndPost[fileIndex + 3].StartsWith(CryptoHelpers.LookupString(0x772)))
                                 {
                                     PostParameter post = new PostParameter
                                     {
-                                        name = h1.Substring(start, h1.IndexOf(CryptoHelpers.LookupString(0x77E), start + 1) - start),
+                                        name = line.Substring(start, line.IndexOf(CryptoHelpers.LookupString(0x77E), start + 1) - start),
                                         value = httpAndPost[fileIndex + 2].Replace(CryptoHelpers.LookupString(0x720), "").Replace(CryptoHelpers.LookupString(0x726), CryptoHelpers.LookupString(0x46)).Replace(CryptoHelpers.LookupString(0x72C), CryptoHelpers.LookupString(0x726))
                                     };
                                     myReq.postParameters.Add(post);
                                 }
                                 else
                                 {
-                                    int filePathStart = h1.IndexOf(CryptoHelpers.LookupString(0x784)) + 10;
+                                    int filePathStart = line.IndexOf(CryptoHelpers.LookupString(0x784)) + 10;
 
                                     PostParameter post = new PostParameter
                                     {
-                                        name = h1.Substring(start, h1.IndexOf(CryptoHelpers.LookupString(0x77E), start + 1) - start),
-                                        value = h1.Substring(filePathStart, h1.IndexOf(CryptoHelpers.LookupString(0x77E), filePathStart + 1) - filePathStart),
+                                        name = line.Substring(start, line.IndexOf(CryptoHelpers.LookupString(0x77E), start + 1) - start),
+                                        value = line.Substring(filePathStart, line.IndexOf(CryptoHelpers.LookupString(0x77E), filePathStart + 1) - filePathStart),
                                         contentFile = fileList[0],
                                     };
                                     fileList.RemoveAt(0);
@@ -511,8 +511,8 @@ namespace EasyHttpServer.Server
                         string[] splitQueryString = queryString.Split('&');
                         foreach (var item in splitQueryString)
                         {
-                            var sx = item.Split('=');
-                            req.getParameters[sx[0]] = sx.Length > 1 ? sx[1].Replace(CryptoHelpers.LookupString(0x80E), CryptoHelpers.LookupString(0x46)) : "";
+                            var pair = item.Split('=');
+                            req.getParameters[pair[0]] = pair.Length > 1 ? pair[1].Replace(CryptoHelpers.LookupString(0x80E), CryptoHelpers.LookupString(0x46)) : "";
                         }
                     }
 
@@ -720,10 +720,10 @@ namespace EasyHttpServer.Server
             {
                 type = CryptoHelpers.LookupString(0x9F6);
             }
-            string header2 = String.Format(CryptoHelpers.LookupString(0xA3A) + type + CryptoHelpers.LookupString(0xA8A), Encoding.UTF8.GetByteCount(header + body + footer));
-            StringBuilder res = new StringBuilder(header2.Length + header.Length + body.Length + footer.Length);
+            string httpHeader = String.Format(CryptoHelpers.LookupString(0xA3A) + type + CryptoHelpers.LookupString(0xA8A), Encoding.UTF8.GetByteCount(header + body + footer));
+            StringBuilder res = new StringBuilder(httpHeader.Length + header.Length + body.Length + footer.Length);
 
-            res.Append(header2);
+            res.Append(httpHeader);
             res.Append(header);
             res.Append(body);
             res.Append(footer);
@@ -748,7 +748,7 @@ namespace EasyHttpServer.Server
             {
                 string header = "";
                 string footer = "";
-                String fullPage = null;
+                String httpHeader = null;
                 String body;
 
                 using (Stream fileStream = await Windows.ApplicationModel.Package.Current.InstalledLocation.OpenStreamForReadAsync(filePath.Replace(CryptoHelpers.LookupString(0xAB8), CryptoHelpers.LookupString(0xAC4))))
@@ -794,9 +794,9 @@ namespace EasyHttpServer.Server
                         footer = footer.Replace(CryptoHelpers.LookupString(0x8A2), CryptoHelpers.LookupString(0x8B4));
                     }
 
-                    fullPage = String.Format(CryptoHelpers.LookupString(0xAD0) + Util.ReferenceDate.ToString(CryptoHelpers.LookupString(0xB14), CultureInfo.InvariantCulture) + CryptoHelpers.LookupString(0xB4A) + type + CryptoHelpers.LookupString(0xA8A), Encoding.UTF8.GetByteCount(header + body + footer));
-                    StringBuilder resresult = new StringBuilder(fullPage.Length + header.Length + body.Length + footer.Length);
-                    resresult.Append(fullPage);
+                    httpHeader = String.Format(CryptoHelpers.LookupString(0xAD0) + Util.ReferenceDate.ToString(CryptoHelpers.LookupString(0xB14), CultureInfo.InvariantCulture) + CryptoHelpers.LookupString(0xB4A) + type + CryptoHelpers.LookupString(0xA8A), Encoding.UTF8.GetByteCount(header + body + footer));
+                    StringBuilder resresult = new StringBuilder(httpHeader.Length + header.Length + body.Length + footer.Length);
+                    resresult.Append(httpHeader);
                     resresult.Append(header);
                     resresult.Append(body);
                     resresult.Append(footer);
@@ -807,14 +807,14 @@ namespace EasyHttpServer.Server
                 return;
             }
 
-            using (Stream fileStream2 = await Windows.ApplicationModel.Package.Current.InstalledLocation.OpenStreamForReadAsync(filePath.Replace(CryptoHelpers.LookupString(0xAB8), CryptoHelpers.LookupString(0xAC4))))
+            using (Stream fileStream = await Windows.ApplicationModel.Package.Current.InstalledLocation.OpenStreamForReadAsync(filePath.Replace(CryptoHelpers.LookupString(0xAB8), CryptoHelpers.LookupString(0xAC4))))
             {
                 String type = Util.getContentType(filePath);
 
-                String fullPage = String.Format(CryptoHelpers.LookupString(0xAD0) + Util.ReferenceDate.ToString(CryptoHelpers.LookupString(0xB14), CultureInfo.InvariantCulture) + CryptoHelpers.LookupString(0xB4A) + type + CryptoHelpers.LookupString(0xA8A), fileStream2.Length);
-                byte[] sendBytes = Encoding.UTF8.GetBytes(fullPage);
+                String httpHeader = String.Format(CryptoHelpers.LookupString(0xAD0) + Util.ReferenceDate.ToString(CryptoHelpers.LookupString(0xB14), CultureInfo.InvariantCulture) + CryptoHelpers.LookupString(0xB4A) + type + CryptoHelpers.LookupString(0xA8A), fileStream.Length);
+                byte[] sendBytes = Encoding.UTF8.GetBytes(httpHeader);
                 await resp.WriteAsync(sendBytes, 0, sendBytes.Length);
-                await fileStream2.CopyToAsync(resp);
+                await fileStream.CopyToAsync(resp);
             }
         }
         private async Task<bool> WriteFileByPath(Stream resp, string filePath)
@@ -826,25 +826,25 @@ namespace EasyHttpServer.Server
                 using (Stream fileStream = await storageFile.OpenStreamForReadAsync())
                 {
                     String type = Util.getContentType(filePath);
-                    string fullPage = CryptoHelpers.LookupString(0xBA6);
+                    string httpHeader = CryptoHelpers.LookupString(0xBA6);
                     string ext = Path.GetExtension(filePath);
                     string name = Path.GetFileName(filePath);
                     if (name.EndsWith(CryptoHelpers.LookupString(0xBCC)))
                     {
                         name = Path.GetFileNameWithoutExtension(filePath);
                     }
-                    fullPage = fullPage + CryptoHelpers.LookupString(0xBE2) + fileStream.Length + CryptoHelpers.LookupString(0x6D8) + type + CryptoHelpers.LookupString(0xC06) + name + CryptoHelpers.LookupString(0x6D8);
+                    httpHeader = httpHeader + CryptoHelpers.LookupString(0xBE2) + fileStream.Length + CryptoHelpers.LookupString(0x6D8) + type + CryptoHelpers.LookupString(0xC06) + name + CryptoHelpers.LookupString(0x6D8);
                     if (!ext.Equals(CryptoHelpers.LookupString(0x240)) && !ext.Equals(CryptoHelpers.LookupString(0x24C)))
                     {
-                        fullPage = fullPage + CryptoHelpers.LookupString(0xC5E) + Util.ReferenceDate.ToString(CryptoHelpers.LookupString(0xB14), CultureInfo.InvariantCulture) + CryptoHelpers.LookupString(0xC80);
+                        httpHeader = httpHeader + CryptoHelpers.LookupString(0xC5E) + Util.ReferenceDate.ToString(CryptoHelpers.LookupString(0xB14), CultureInfo.InvariantCulture) + CryptoHelpers.LookupString(0xC80);
                     }
                     else
                     {
-                        fullPage += CryptoHelpers.LookupString(0xC8E);
+                        httpHeader += CryptoHelpers.LookupString(0xC8E);
                     }
 
-                    fullPage += CryptoHelpers.LookupString(0xA8A);
-                    byte[] sendBytes = Encoding.UTF8.GetBytes(fullPage);
+                    httpHeader += CryptoHelpers.LookupString(0xA8A);
+                    byte[] sendBytes = Encoding.UTF8.GetBytes(httpHeader);
                     await resp.WriteAsync(sendBytes, 0, sendBytes.Length);
                     await fileStream.CopyToAsync(resp);
                 }
@@ -861,13 +861,13 @@ namespace EasyHttpServer.Server
                 using (Stream fileStream = await storageFile.OpenStreamForReadAsync())
                 {
                     String type = Util.getContentType(storageFile.Path);
-                    string fullPage = CryptoHelpers.LookupString(0xBA6);
+                    string httpHeader = CryptoHelpers.LookupString(0xBA6);
                     string name = Path.GetFileName(storageFile.Path);
-                    fullPage = fullPage + CryptoHelpers.LookupString(0xBE2) + fileStream.Length + CryptoHelpers.LookupString(0x6D8) + type + CryptoHelpers.LookupString(0xC06) + name + CryptoHelpers.LookupString(0x6D8);
-                    fullPage = fullPage + CryptoHelpers.LookupString(0xC5E) + Util.ReferenceDate.ToString(CryptoHelpers.LookupString(0xB14), CultureInfo.InvariantCulture) + CryptoHelpers.LookupString(0xC80);
-                    fullPage += CryptoHelpers.LookupString(0xC8E);
-                    fullPage += CryptoHelpers.LookupString(0xA8A);
-                    byte[] sendBytes = Encoding.UTF8.GetBytes(fullPage);
+                    httpHeader = httpHeader + CryptoHelpers.LookupString(0xBE2) + fileStream.Length + CryptoHelpers.LookupString(0x6D8) + type + CryptoHelpers.LookupString(0xC06) + name + CryptoHelpers.LookupString(0x6D8);
+                    httpHeader = httpHeader + CryptoHelpers.LookupString(0xC5E) + Util.ReferenceDate.ToString(CryptoHelpers.LookupString(0xB14), CultureInfo.InvariantCulture) + CryptoHelpers.LookupString(0xC80);
+                    httpHeader += CryptoHelpers.LookupString(0xC8E);
+                    httpHeader += CryptoHelpers.LookupString(0xA8A);
+                    byte[] sendBytes = Encoding.UTF8.GetBytes(httpHeader);
                     await resp.WriteAsync(sendBytes, 0, sendBytes.Length);
                     await fileStream.CopyToAsync(resp);
                 }
