@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading.Tasks;
 using Windows.Storage;
@@ -28,7 +27,6 @@ public static class Util
     public static List<string> authorizedIp = new List<string>();
     internal static DateTime ReferenceDate = new DateTime(2014, 5, 7, 23, 16, 0);
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     internal static string FormatByteSize(long bytes)
     {
         // Seven suffixes, indexed by power of 1024, so the largest index is 6.
@@ -39,14 +37,13 @@ public static class Util
         // Math.Abs throws OverflowException for long.MinValue.
         var absolute = Math.Abs(bytes);
         // Example: 1536 gives log base 1024 of about 1.06, floored to 1.
-        var place = Convert.ToInt32(Math.Floor(Math.Log((double)absolute, 1024)));
+        var place = Convert.ToInt32(Math.Floor(Math.Log(absolute, 1024)));
         // Example: 1536 / 1024 = 1.5, rounded to one decimal place.
         var number = Math.Round(absolute / Math.Pow(1024, place), 1);
         // The sign is restored, so -1536 gives -1.5 with the same suffix as 1536.
         return (Math.Sign(bytes) * number).ToString() + Strings.CryptoHelpers.LookupString(70) + suffixes[place];
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public static async Task<bool> DoesFileExistAsync(this IStorageFolder folder, string fileName)
     {
         // Any failure, not only a missing file, makes this return false.
@@ -60,7 +57,6 @@ public static class Util
         return false;
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     internal async static Task DeleteFolderAsync(this StorageFolder folder, StorageDeleteOption option)
     {
         // Files come first so each folder is emptied before it is deleted.
@@ -75,24 +71,20 @@ public static class Util
         }
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     internal static void Placeholder(string message)
     {
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public static string getRedirectHeader(string path)
     {
         return Strings.CryptoHelpers.LookupString(76) + path + Strings.CryptoHelpers.LookupString(196);
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public static string get404Header()
     {
         return Strings.CryptoHelpers.LookupString(246);
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public static string getContentType(string filename)
     {
         // An unmatched extension, or a name without one, gives an empty string.
